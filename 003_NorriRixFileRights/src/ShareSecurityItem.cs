@@ -96,7 +96,7 @@ namespace NorriRix.FileRights
             _inheritanceInfo.Add(permissionName, new List<InheritanceInfo>());
         }
 
-        _inheritanceInfo[permissionName].Add(new InheritanceInfo(parent, allow, InheritanceInfo.InheritanceType.Share));
+        _inheritanceInfo[permissionName].Add(new InheritanceInfo(parent, allow, InheritanceInfo.InheritanceType.SharePermissions));
         base.RecordParentPermissionMerge(permissionName, parent, allow);
       }
    }
