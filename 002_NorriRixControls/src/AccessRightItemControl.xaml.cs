@@ -279,7 +279,7 @@ namespace NorriRix.Controls
             expandImage.Source = GetExpandButtonImage(_isExpanded, false);
         }
 
-        private static System.Windows.Media.Imaging.BitmapImage GetExpandButtonImage(bool expanded, bool highlight)
+        internal static System.Windows.Media.Imaging.BitmapImage GetExpandButtonImage(bool expanded, bool highlight)
         {
             // For example, expanded and highlighted gives "./Resources/button_expanded_mo.png",
             // and collapsed without highlight gives "./Resources/button_collapsed.png".

@@ -175,6 +175,7 @@ namespace NorriRix.Controls
                     }
 
                     treeItem.ContainsData = true;
+                    Dispatcher.Invoke(new Action(() => treeItem.ShowWaitImage = false));
                 }) { IsBackground = true };
 
                 // The worker runs as a background STA thread, so it does not keep the process

@@ -59,14 +59,14 @@ namespace NorriRix.Controls
         /// </summary>
         private void ReloadStatusImage()
         {
-            if ((this._inheritanceType & InheritanceInfo.InheritanceType.NTFS) == InheritanceInfo.InheritanceType.NTFS)
+            if ((this._inheritanceType & InheritanceInfo.InheritanceType.FileSystemPermissions) == InheritanceInfo.InheritanceType.FileSystemPermissions)
             {
                 this.ntfsStatusImage.Source = this._ntfsGranted
                     ? new System.Windows.Media.Imaging.BitmapImage(new Uri("./Resources/ok_enabled.png", UriKind.Relative))
                     : new System.Windows.Media.Imaging.BitmapImage(new Uri("./Resources/stop_16x16.png", UriKind.Relative));
             }
 
-            if ((this._inheritanceType & InheritanceInfo.InheritanceType.Share) == InheritanceInfo.InheritanceType.Share)
+            if ((this._inheritanceType & InheritanceInfo.InheritanceType.SharePermissions) == InheritanceInfo.InheritanceType.SharePermissions)
             {
                 this.shareStatusImage.Source = this._shareGranted
                     ? new System.Windows.Media.Imaging.BitmapImage(new Uri("./Resources/ok_enabled.png", UriKind.Relative))
