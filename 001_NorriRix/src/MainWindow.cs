@@ -23,6 +23,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Navigation;
+using Domain = System.DirectoryServices.ActiveDirectory.Domain;
 
 namespace NorriRix
 {
@@ -648,7 +649,7 @@ namespace NorriRix
             if (!_processingStatus.CancellationPending)
             {
                 SecurityItemControl.DeleteProgressLog();
-                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.NtfsAndShare;
+                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.Processing;
                 ReviewProgressLogLabel.Visibility = Visibility.Hidden;
 
                 // We need to make sure the log file contents are saved before beginning impersonation.
@@ -1072,11 +1073,11 @@ namespace NorriRix
                         );
                     }
 
-                    // This runs only if the control is in DetailsLog mode at this point.
+                    // This runs only if the control shows the results at this point.
                     // _analysisErrorOccurred lets a later click on the link bring the error text
                     // back.
                     if (ReviewProgressLogLabel != null &&
-                        SecurityItemControl.DisplayMode == SecurityItemControl.SecurityItemControlDisplayMode.DetailsLog)
+                        SecurityItemControl.DisplayMode == SecurityItemControl.SecurityItemControlDisplayMode.DisplayResults)
                     {
                         ReviewProgressLogLabel.Dispatcher.Invoke(new Action(() =>
                         {
@@ -1330,14 +1331,14 @@ namespace NorriRix
             {
                 SetReviewProgressLogContent(_errorLinkMessage);
             }
-            if (SecurityItemControl.DisplayMode == SecurityItemControl.SecurityItemControlDisplayMode.NtfsAndShare)
+            if (SecurityItemControl.DisplayMode == SecurityItemControl.SecurityItemControlDisplayMode.Processing)
             {
-                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.DetailsLog;
+                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.DisplayResults;
                 ReviewProgressLogText.Text = "Review Progress Log";
             }
             else
             {
-                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.NtfsAndShare;
+                SecurityItemControl.DisplayMode = SecurityItemControl.SecurityItemControlDisplayMode.Processing;
                 ReviewProgressLogText.Text = "Show Results";
                 ReviewProgressLogErrorsText.Text = String.Empty;
             }
