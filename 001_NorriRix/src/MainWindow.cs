@@ -1083,6 +1083,7 @@ namespace NorriRix
                         {
                             svResults.ScrollToHome();
                             ReviewProgressLogLabel.Visibility = Visibility.Visible;
+                            ReviewProgressLogText.Text = "Review Progress Log";
                             if (totalErrors > 0)
                             {
                                 _analysisErrorOccurred = true;

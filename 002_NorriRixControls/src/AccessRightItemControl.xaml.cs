@@ -57,18 +57,19 @@ namespace NorriRix.Controls
                     if (controls.ContainsKey(inheritanceInfo.Identity.Sid))
                     {
                         InheritedGroupControl control = controls[inheritanceInfo.Identity.Sid];
+                        bool kindSeen = (control.DisplayedInheritanceType & inheritanceInfo.InheritanceInfoType) != 0;
                         // The inheritance types are OR-combined, so this relies on the flag values
                         // being distinct bits for one row to show both kinds.
                         control.DisplayedInheritanceType |= inheritanceInfo.InheritanceInfoType;
                         if (inheritanceInfo.InheritanceInfoType == InheritanceInfo.InheritanceType.FileSystemPermissions)
                         {
-                            // A later entry of the same type for the same SID overwrites the
-                            // earlier state; the last entry wins.
-                            control.NtfsGranted = inheritanceInfo.IsAllowed;
+                            // As in the merged rights, one denying entry of a kind makes the row
+                            // show denied for that kind.
+                            control.NtfsGranted = inheritanceInfo.IsAllowed && (!kindSeen || control.NtfsGranted);
                         }
                         if (inheritanceInfo.InheritanceInfoType == InheritanceInfo.InheritanceType.SharePermissions)
                         {
-                            control.ShareGranted = inheritanceInfo.IsAllowed;
+                            control.ShareGranted = inheritanceInfo.IsAllowed && (!kindSeen || control.ShareGranted);
                         }
                     }
                     else

@@ -12,13 +12,14 @@ namespace NorriRix.Controls
     {
         private IActiveDirectoryHelper _activeDirectory;
         private readonly IDictionary<Type, bool> _objectTypeFilter = new Dictionary<Type, bool>();
+        private readonly ImageTreeViewItem _loaderItem = new ImageTreeViewItem("loader", "loader", "loading...");
 
         public AdObjectsTreeView()
         {
             InitializeComponent();
 
             // add a loading item
-            treeView.Items.Add(new ImageTreeViewItem("loader", "loader", "loading..."));
+            treeView.Items.Add(_loaderItem);
         }
 
         #region LoadData
@@ -107,6 +108,7 @@ namespace NorriRix.Controls
         private void LoadDataInternal()
         {
             IEnumerable<IOrganizationalUnit> topmostOus = _activeDirectory.GetTopmostOrganizationalUnits();
+            treeView.Items.Remove(_loaderItem);
             foreach (IOrganizationalUnit ou in topmostOus)
             {
                 AddRootObject(ou);
@@ -148,10 +150,11 @@ namespace NorriRix.Controls
         private void item_Expanded(object sender, RoutedEventArgs e)
         {
             ImageTreeViewItem treeItem = (ImageTreeViewItem)sender;
-            // ContainsData is set on the worker thread only after all children are queued.
-            // Expanding again before then starts another load, which can add duplicates.
+            // ContainsData is set when loading starts, so expanding again while the children are
+            // still loading does not start another load.
             if (treeItem.ContainsData == false)
             {
+                treeItem.ContainsData = true;
                 treeItem.ShowWaitImage = true;
                 // The placeholder is removed before loading starts, so only real children remain.
                 treeItem.Items.Clear();
@@ -174,7 +177,6 @@ namespace NorriRix.Controls
                         }
                     }
 
-                    treeItem.ContainsData = true;
                     Dispatcher.Invoke(new Action(() => treeItem.ShowWaitImage = false));
                 }) { IsBackground = true };
 

@@ -15,11 +15,11 @@ namespace NorriRix.FileRights
 
    /// <summary>
    /// Share-level rights of one share, built from the DACL stored in the serving machine's
-   /// registry. One entry per SID, so a later ACE with an already seen SID makes Add throw.
+   /// registry. Every ACE is kept, grouped by SID.
    /// </summary>
    public class ShareRights : AccessRightsBase
    {
-      private readonly Dictionary<string, ShareSecurityItem> _accessControlList = new Dictionary<string, ShareSecurityItem>();
+      private readonly Dictionary<string, List<ShareSecurityItem>> _accessControlList = new Dictionary<string, List<ShareSecurityItem>>();
 
      private static readonly string _shareSlashes = string.Concat(Path.DirectorySeparatorChar, Path.DirectorySeparatorChar);
 
@@ -134,7 +134,12 @@ namespace NorriRix.FileRights
               // left out of the result.
               if (ace is KnownAce knownAce)
               {
-                rights._accessControlList.Add(knownAce.SecurityIdentifier.ToString(), new ShareSecurityItem(knownAce, fileshareName){ IsDirect = true });
+                string aceSid = knownAce.SecurityIdentifier.ToString();
+                if (!rights._accessControlList.ContainsKey(aceSid))
+                {
+                   rights._accessControlList.Add(aceSid, new List<ShareSecurityItem>());
+                }
+                rights._accessControlList[aceSid].Add(new ShareSecurityItem(knownAce, fileshareName){ IsDirect = true });
               }
               else
               {
@@ -186,15 +191,15 @@ namespace NorriRix.FileRights
        log?.Debug(_logContext, "Getting effective entries");
 
         List<ShareSecurityItem> effective = new List<ShareSecurityItem>();
-        foreach (KeyValuePair<string, ShareSecurityItem> entry in _accessControlList)
+        foreach (KeyValuePair<string, List<ShareSecurityItem>> entry in _accessControlList)
         {
            SecurityIdentifier entryIdentity = new SecurityIdentifier(entry.Key);
            // A direct match is added once and the group scan is skipped, so the same entry is
            // never added twice.
            if (entryIdentity == ai.Sid)
            {
-              effective.Add(entry.Value);
-            log?.Debug(_logContext, "effective entry: " + entry.Value);
+              effective.AddRange(entry.Value);
+            log?.Debug(_logContext, "effective entries: " + string.Join(", ", entry.Value));
             continue;
            }
 
@@ -205,8 +210,8 @@ namespace NorriRix.FileRights
                  continue;
               }
 
-              effective.Add(entry.Value);
-            log?.Debug(_logContext, "effective entry: " + entry.Value);
+              effective.AddRange(entry.Value);
+            log?.Debug(_logContext, "effective entries: " + string.Join(", ", entry.Value));
             break;
             }
 
@@ -237,9 +242,8 @@ namespace NorriRix.FileRights
          }
        }
 
-        // The result counts as direct only when the one entry that matched is the account's own;
-        // any group contribution makes it inherited.
-        mergedEntry.IsInherited = effective.Count != 1 || !mergedEntry.IsDirect;
+        // Any group contribution makes the result inherited.
+        mergedEntry.IsInherited = effective.Exists(ssi => ssi.Identity.Sid != ai.Sid);
 
         log?.Debug(_logContext, "Returning ShareSecurityItem " + mergedEntry);
 
