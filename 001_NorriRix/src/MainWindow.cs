@@ -137,18 +137,27 @@ namespace NorriRix
 
                 App.Log.Debug(_logContext, "Response from AdButler: " + contents);
 
-                Response responseJson = JsonConvert.DeserializeObject<Response>(contents); // Save response as json object
-
-                // Invoke marshals the control updates to the UI thread and runs them inline if
-                // already on it.
-                Application.Current.Dispatcher.Invoke(() =>
+                // A response that is not the expected JSON, or has no placement, is only logged
+                // like a failed download, and the banner stays empty.
+                try
                 {
-                    // Grab image URL, width, and height from json object and set the image control attributes
-                    AdButlerImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(responseJson.placements.placement_1.image_url));
-                    AdButlerImage.Width = Convert.ToDouble(responseJson.placements.placement_1.width);
-                    AdButlerImage.Height = Convert.ToDouble(responseJson.placements.placement_1.height);
-                    AdButlerHyperlink.NavigateUri = new Uri(responseJson.placements.placement_1.redirect_url);
-                });
+                    Response responseJson = JsonConvert.DeserializeObject<Response>(contents); // Save response as json object
+
+                    // Invoke marshals the control updates to the UI thread and runs them inline if
+                    // already on it.
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        // Grab image URL, width, and height from json object and set the image control attributes
+                        AdButlerImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(responseJson.placements.placement_1.image_url));
+                        AdButlerImage.Width = Convert.ToDouble(responseJson.placements.placement_1.width);
+                        AdButlerImage.Height = Convert.ToDouble(responseJson.placements.placement_1.height);
+                        AdButlerHyperlink.NavigateUri = new Uri(responseJson.placements.placement_1.redirect_url);
+                    });
+                }
+                catch (Exception ex)
+                {
+                    App.Log.Debug(_logContext, $"Error reading data from AdButler: {ex}");
+                }
 
             }
 
@@ -919,6 +928,9 @@ namespace NorriRix
                                     SecurityItemControl.SetProgressMessage(svResults, "NTFS permissions calculation failed.");
                                     totalErrors++;
                                 }
+                                // The NTFS search errors are shown and counted already, so the
+                                // list below holds only those of the share calculation.
+                                searchErrors = null;
                                 if (!_processingStatus.CancellationPending)
                                 {
                                     SecurityItemControl.SetProgressMessage(svResults, string.Empty);

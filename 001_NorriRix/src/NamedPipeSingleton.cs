@@ -27,7 +27,9 @@ namespace NorriRix
         #region Fields
         string _pipeName;
         Mutex _mutex;
+        NamedPipeServerStream _server;
         bool _isOwner = false;
+        volatile bool _disposed = false;
         private static readonly string _logContext = "NamedPipeSingleton";
 
         #endregion //Fields
@@ -198,7 +200,8 @@ namespace NorriRix
                       ps);
                   
                 // The stream is passed as state so the callback can end the wait on it and dispose
-                // it.
+                // it. The field lets Dispose close a listener that is still waiting.
+                this._server = svr;
                 svr.BeginWaitForConnection(EndWaitForConnection, svr);
             }
             catch (Exception e)
@@ -216,23 +219,31 @@ namespace NorriRix
             
             try
             {
-                using ( NamedPipeServerStream svr 
-                            = (NamedPipeServerStream)iar.AsyncState )
+                try
                 {
-                    svr.EndWaitForConnection(iar);
-                    
-                    using ( var rdr = new StreamReader(svr) )
+                    using ( NamedPipeServerStream svr 
+                                = (NamedPipeServerStream)iar.AsyncState )
                     {
-                        // Only the first line is kept; anything after it is dropped when the
-                        // stream is disposed.
-                        msg = rdr.ReadLine();
+                        svr.EndWaitForConnection(iar);
+                        
+                        using ( var rdr = new StreamReader(svr) )
+                        {
+                            // Only the first line is kept; anything after it is dropped when the
+                            // stream is disposed.
+                            msg = rdr.ReadLine();
+                        }
                     }
                 }
+                finally
+                {
+                    // The next listener starts before the handlers run, so a later launch can
+                    // connect while a handler is busy, and also after a failed read, so one bad
+                    // client does not stop the owner listening. Only Dispose ends it.
+                    if (!this._disposed)
+                        this.BeginWaitForConnection();
+                }
                 
-                // The next listener starts only after the handlers return. If a handler throws,
-                // the catch below runs and no new listener is created.
                 this.OnMessageReceived(msg);
-                this.BeginWaitForConnection();
             }
             catch (Exception e)
             {
@@ -257,11 +268,14 @@ namespace NorriRix
 
         /// <summary>
         /// Closing the mutex handle removes the name once no handles remain, which lets a later
-        /// launch become the owner.
+        /// launch become the owner. A listener that is still waiting is closed too. An instance
+        /// that never called StartServer has neither.
         /// </summary>
         public void Dispose()
         {
-            ((IDisposable)this._mutex).Dispose();
+            this._disposed = true;
+            this._server?.Dispose();
+            ((IDisposable)this._mutex)?.Dispose();
         }
 
         #endregion

@@ -205,11 +205,11 @@ namespace NorriRix
             }
             
             int val;
-            // Surrounding spaces are trimmed. Text that does not parse is reverted to the current
-            // value, and false is returned.
-            if (!Int32.TryParse(txtBox.Text.Trim(), out val))
+            // Surrounding spaces are trimmed. Text that does not parse, or a number outside
+            // Minimum..Maximum, is reverted to the current value, and false is returned.
+            if (!Int32.TryParse(txtBox.Text.Trim(), out val) || val < _minimum || val > _maximum)
             {
-                // Cannot convert text to number, replace with value
+                // Cannot use text as the value, replace with value
                 txtBox.Text = Value.ToString();
                 _editing = false;
                 return false;

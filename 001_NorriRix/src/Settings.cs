@@ -289,13 +289,14 @@ namespace NorriRix
         /// <param name="tabName">Tab name to check</param>
         public static DateTime DateTabLastViewed(string tabName)
         {
-            // This does not load settings itself. Until something else triggers a load, every tab
-            // returns DateTime.MinValue. A null name is looked up after being replaced with an
-            // empty key.
+            // A tab never viewed returns DateTime.MinValue. A null name is looked up after being
+            // replaced with an empty key.
             DateTime ret = DateTime.MinValue;
             
             lock (_lock)
             {
+                CheckLoadSettings();
+
                 string key = string.Empty;
                 
                 if (tabName != null) key = tabName.Trim().ToLowerInvariant();
@@ -494,7 +495,7 @@ namespace NorriRix
                         foreach (var entryNode in serverRoot
                             .Elements("ServerEntry")
                             .Where(x => x.Attribute("serverName") != null)
-                            .GroupBy(x => x.Attribute("serverName"))
+                            .GroupBy(x => x.Attribute("serverName").Value)
                             .Select(x => x.First()))
                         {
                             string svrName = string.Empty;
@@ -600,47 +601,50 @@ namespace NorriRix
         /// </summary>
         public static void SaveSettings() 
         {
-            // Expects settings to be loaded already. Attribute names match those read in
-            // LoadSettings.
-            var entryElements = _domains
-                .Select(svrName => new XElement("ServerEntry",
-                        new XAttribute("serverName", svrName.Value.Server),
-                        new XAttribute("domain", svrName.Value.Credential.Domain),
-                        new XAttribute("username", svrName.Value.Credential.UserName),
-                        new XAttribute("password", _settings.EncryptPasswords ?
-                            EncryptData(svrName.Value.Credential.SecurePassword)
-                            : svrName.Value.Credential.Password)
-                    ));
-
-            XElement root = new XElement("Settings");
-            XElement secNode = new XElement("ServerEntries");
-
-            secNode.Add(entryElements);
-            root.Add(secNode);
-            
-            _settings.Servers = root.ToString(SaveOptions.None);
-
-            // Now tab dates...
-            if (_tabLastViewed != null)
+            lock (_lock)
             {
-                string val = string.Empty;
+                // Expects settings to be loaded already. Attribute names match those read in
+                // LoadSettings.
+                var entryElements = _domains
+                    .Select(svrName => new XElement("ServerEntry",
+                            new XAttribute("serverName", svrName.Value.Server),
+                            new XAttribute("domain", svrName.Value.Credential.Domain),
+                            new XAttribute("username", svrName.Value.Credential.UserName),
+                            new XAttribute("password", _settings.EncryptPasswords ?
+                                EncryptData(svrName.Value.Credential.SecurePassword)
+                                : svrName.Value.Credential.Password)
+                        ));
 
-                foreach (KeyValuePair<string, DateTime> kvp in _tabLastViewed)
+                XElement root = new XElement("Settings");
+                XElement secNode = new XElement("ServerEntries");
+
+                secNode.Add(entryElements);
+                root.Add(secNode);
+            
+                _settings.Servers = root.ToString(SaveOptions.None);
+
+                // Now tab dates...
+                if (_tabLastViewed != null)
                 {
-                    // For example, "users=<time>|groups=<time>|"; the trailing '|' is removed
-                    // below.
-                    val = val + kvp.Key.Trim().ToLowerInvariant() + "=" + kvp.Value.ToString() + "|";
+                    string val = string.Empty;
+
+                    foreach (KeyValuePair<string, DateTime> kvp in _tabLastViewed)
+                    {
+                        // For example, "users=<time>|groups=<time>|"; the trailing '|' is removed
+                        // below.
+                        val = val + kvp.Key.Trim().ToLowerInvariant() + "=" + kvp.Value.ToString() + "|";
+                    }
+
+                    if (val.EndsWith("|")) val = val.TrimEnd(new char[] { '|' });
+
+                    _settings.TabDates = val;
                 }
 
-                if (val.EndsWith("|")) val = val.TrimEnd(new char[] { '|' });
-
-                _settings.TabDates = val;
+                // Reloading after the save makes the in-memory state match what was written,
+                // including trimmed values and re-decrypted passwords.
+                _settings.Save();
+                LoadSettings();
             }
-
-            // Reloading after the save makes the in-memory state match what was written, including
-            // trimmed values and re-decrypted passwords.
-            _settings.Save();
-            LoadSettings();
         }
         
         /// <summary>

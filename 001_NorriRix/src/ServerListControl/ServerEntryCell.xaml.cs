@@ -133,6 +133,11 @@ namespace NorriRix.ServerListControl
 
 			}
 
+			// Handlers read PendingServerName, so a name set from code while the editor is closed
+			// goes into the box before the events are raised.
+			if (this.txtName.Visibility != Visibility.Visible)
+				this.txtName.Text = newName;
+
 			var previewArgs = new RoutedEventArgs(ServerEntryCell.PreviewNameChangedEvent, this);
 			this.RaiseEvent(previewArgs);
 			if (previewArgs.Handled)
