@@ -10,6 +10,8 @@ namespace NorriRix.Controls
 {
     public partial class AdObjectsTreeView
     {
+        private static readonly string _logContext = "AdObjectsTreeView";
+
         private IActiveDirectoryHelper _activeDirectory;
         private readonly IDictionary<Type, bool> _objectTypeFilter = new Dictionary<Type, bool>();
         private readonly ImageTreeViewItem _loaderItem = new ImageTreeViewItem("loader", "loader", "loading...");
@@ -161,20 +163,29 @@ namespace NorriRix.Controls
 
                 Thread thread = new Thread(() =>
                 {
-                    IAdObject localObject = treeItem.AdObject;
-                    if (localObject is IOrganizationalUnit ou)
+                    // A directory that can't be read ends the load with the children read so
+                    // far; the error is logged, as nothing else would catch it on this thread.
+                    try
                     {
-                        foreach (IAdObject obj in ou.Children)
+                        IAdObject localObject = treeItem.AdObject;
+                        if (localObject is IOrganizationalUnit ou)
                         {
-                            if (CanBeAdded(obj))
+                            foreach (IAdObject obj in ou.Children)
                             {
-                                IAdObject copy = obj;
-                                // Tree items must be created and added on the UI thread, so each
-                                // child goes through the Dispatcher. Invoke blocks until each
-                                // child has been added.
-                                Dispatcher.Invoke(new Action(() => treeItem.Items.Add(CreateItem(copy))));
+                                if (CanBeAdded(obj))
+                                {
+                                    IAdObject copy = obj;
+                                    // Tree items must be created and added on the UI thread, so
+                                    // each child goes through the Dispatcher. Invoke blocks until
+                                    // each child has been added.
+                                    Dispatcher.Invoke(new Action(() => treeItem.Items.Add(CreateItem(copy))));
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        new Logging().Error(_logContext, "Failed to read the children of {0}: {1}", treeItem.Text, ex);
                     }
 
                     Dispatcher.Invoke(new Action(() => treeItem.ShowWaitImage = false));

@@ -106,6 +106,7 @@ namespace NorriRix.Controls
             // after EndInit.
             result.BeginInit();
             image.Save(stream, ImageFormat.Png);
+            stream.Position = 0;
             result.StreamSource = stream;
             result.EndInit();
             return result;
@@ -114,12 +115,13 @@ namespace NorriRix.Controls
         private static BitmapImage GetBitmapFromIcon(Icon icon)
         {
             System.Windows.Media.Imaging.BitmapImage result = new System.Windows.Media.Imaging.BitmapImage();
-            // This stream is disposed right after EndInit, so the icon path depends on the bitmap
-            // being decoded by then.
+            // This stream is disposed right after EndInit, so the bitmap is decoded at once.
             using (MemoryStream stream = new MemoryStream())
             {
                 result.BeginInit();
                 icon.Save(stream);
+                stream.Position = 0;
+                result.CacheOption = BitmapCacheOption.OnLoad;
                 result.StreamSource = stream;
                 result.EndInit();
             }
