@@ -11,12 +11,13 @@ namespace NorriRix.FileRights
         protected string MachineName;
         protected IActiveDirectoryHelper AdHelper;
         /// <summary>
-        /// Shared by every instance and keyed by SID; GetAllParents2 stores the full direct-parent
-        /// list with local and default groups, while GetDirectParents stores the bare directory
-        /// list and adds local and default groups to that same cached list afterwards. All access
-        /// goes through _cacheLock.
+        /// Shared by every instance and keyed by SID; GetAllParents2 stores in _parentsCache the
+        /// full parent list with local and default groups, and GetDirectParents stores in
+        /// _directParentsCache the direct parents with local and default groups, so neither is
+        /// taken for the other. All access goes through _cacheLock.
         /// </summary>
         private static readonly Dictionary<SecurityIdentifier, List<AccountInfo>> _parentsCache = new Dictionary<SecurityIdentifier, List<AccountInfo>>();
+        private static readonly Dictionary<SecurityIdentifier, List<AccountInfo>> _directParentsCache = new Dictionary<SecurityIdentifier, List<AccountInfo>>();
         private static readonly object _cacheLock = new object();
         public static bool IsCachingEnabled = true;
 
@@ -25,6 +26,7 @@ namespace NorriRix.FileRights
             lock (_cacheLock)
             {
                 _parentsCache?.Clear();
+                _directParentsCache.Clear();
             }
         }
 
@@ -169,6 +171,17 @@ namespace NorriRix.FileRights
                         if (primaryGroup != null)
                         {
                             parents.Add(primaryGroup);
+                            // The primary group is not listed in memberOf, so it is queued here to
+                            // have its own parents read.
+                            if (activeAdHelper.FindObject(primaryGroup.Sid, new List<string>(), out var primaryGroupObject, out _))
+                            {
+                                var primaryGroupPath = primaryGroupObject.Path;
+                                primaryGroupObject.Dispose();
+                                _workQueue[Domain.GetDomainName(primaryGroupPath)] = new Dictionary<string, TraversalItem>
+                                {
+                                    { primaryGroupPath, new TraversalItem { Path = primaryGroupPath } }
+                                };
+                            }
                         }
 
 
@@ -275,6 +288,7 @@ namespace NorriRix.FileRights
                         {
                             impersonator.Dispose();
                         }
+                        current.Dispose();
                     }
                 }
                 else
@@ -364,6 +378,7 @@ namespace NorriRix.FileRights
                             accInfo.TrySetAccountName(log);
                             parents.Add(accInfo);
                         }
+                        tiObject.Dispose();
                     }
                     else
                     {
@@ -423,9 +438,9 @@ namespace NorriRix.FileRights
                     _workQueue[domainName].Add(traversalItem.Path, traversalItem);
                 }
 
-                // Only resolved groups are added here, and without a duplicate check, so one group
-                // can show up more than once in the result.
-                if (resolved != null)
+                // Only resolved groups are added here, each once, as a group can be reached
+                // through several membership paths.
+                if (resolved != null && !parents.Exists(acc => acc.Sid == resolved.SID))
                 {
                     var parentAccInfo = new AccountInfo { Sid = resolved.SID };
                     parentAccInfo.TrySetAccountName(log);
@@ -489,15 +504,19 @@ namespace NorriRix.FileRights
 
             // we need to iterate twice not to expose partially closed parents
 
+            // Only parents not visited before are followed, which ends membership cycles and
+            // reads a group shared by several parents once.
+            var newParents = new List<AccountInfo>();
             foreach (var parent in directParents)
             {
                 if (!allParents.Contains(parent))
                 {
                     allParents.Add(parent);
+                    newParents.Add(parent);
                 }
             }
 
-            foreach (var parent in directParents)
+            foreach (var parent in newParents)
             {
                 // Everyone is skipped because it has no parents worth querying and is added for
                 // every account.
@@ -520,9 +539,9 @@ namespace NorriRix.FileRights
             {
                 lock (_cacheLock)
                 {
-                    if (_parentsCache.ContainsKey(childAccountInfo.Sid))
+                    if (_directParentsCache.ContainsKey(childAccountInfo.Sid))
                     {
-                        return _parentsCache[childAccountInfo.Sid];
+                        return _directParentsCache[childAccountInfo.Sid];
                     }
                 }
             }
@@ -530,6 +549,7 @@ namespace NorriRix.FileRights
             log?.Debug(_logContext, "Searching for Sid {0} to determine its direct parents", childAccountInfo);
 
             List<AccountInfo> result;
+            var readFromDirectory = false;
 
             IAdObject adObject = null;
             try
@@ -568,19 +588,7 @@ namespace NorriRix.FileRights
                                 return parent;
                             });
 
-                            // Only a successful directory read is cached; failures are retried on
-                            // the next lookup of the same SID.
-                            if (IsCachingEnabled)
-                            {
-                                lock (_cacheLock)
-                                {
-                                    if (!_parentsCache.ContainsKey(childAccountInfo.Sid))
-                                    {
-                                        // store in cache
-                                        _parentsCache.Add(childAccountInfo.Sid, result);
-                                    }
-                                }
-                            }
+                            readFromDirectory = true;
                         }
                         else
                         {
@@ -635,6 +643,21 @@ namespace NorriRix.FileRights
             allSearchErrors.AddRange(searchErrs);
             AddDefaultGroups(result, childAccountInfo.Sid);
             PermissionDiagnostics.Instance.RecordRelationships(childAccountInfo.Sid, result);
+
+            // Only a successful directory read is cached, and only once the local and default
+            // groups are in the list; failures and cancelled lookups are retried on the next
+            // lookup of the same SID.
+            if (IsCachingEnabled && readFromDirectory)
+            {
+                lock (_cacheLock)
+                {
+                    if (!_directParentsCache.ContainsKey(childAccountInfo.Sid))
+                    {
+                        // store in cache
+                        _directParentsCache.Add(childAccountInfo.Sid, result);
+                    }
+                }
+            }
 
             return result;
         }

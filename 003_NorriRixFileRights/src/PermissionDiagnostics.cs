@@ -279,10 +279,9 @@ namespace NorriRix.FileRights
             }
             else
             {
-                // Stores the caller's list itself, so a later merge for this child adds to and
-                // then replaces that list. A null parents list is stored here but makes the loop
-                // below throw.
-                _relationships.Add(child, parents);
+                // Stores a copy, so a later merge for this child leaves the caller's list as it
+                // was.
+                _relationships.Add(child, new List<AccountInfo>(parents));
             }
 
             foreach (var parent in parents)

@@ -459,7 +459,7 @@ namespace NorriRix.FileRights {
                 // Translate can throw when the SID cannot be resolved, so the account's own text
                 // is used instead.
                 try{
-                    prefix = Identity.Sid.Translate(typeof(System.Security.Principal.NTAccount))?.ToString() + ": ";
+                    prefix = Identity.Sid.Translate(typeof(System.Security.Principal.NTAccount))?.ToString();
                 }catch(Exception){
                     prefix = Identity.ToString();
                 }
@@ -511,8 +511,8 @@ namespace NorriRix.FileRights {
                 txt += "WriteData, ";
             if(CanWriteExtendedAttributes() != null && (bool) CanWriteExtendedAttributes())
                 txt += "WriteExtendedAttributes, ";
-            if(string.IsNullOrEmpty(txt))
-                txt = "None";
+            if(txt == prefix + ": ")
+                txt += "None";
             
             // Trim runs before Trim(','), which removes the trailing ", " left by the last right
             // name.
